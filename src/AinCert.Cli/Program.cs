@@ -348,8 +348,8 @@ internal static class Program
 
     private static int CmdTrust(string[] rest, Dictionary<string, string> opts, List<string> flags)
     {
-        // With no subcommand the command defaults to the read-only "status".
-        string sub = rest.Length > 0 ? rest[0].ToLowerInvariant() : "status";
+        // With no subcommand (nothing, or an option first) the command defaults to the read-only "status".
+        string sub = rest.Length > 0 && !rest[0].StartsWith("--", StringComparison.Ordinal) ? rest[0].ToLowerInvariant() : "status";
         string rootPath = Require(opts, "--root");
         using var rootCert = X509CertificateLoader.LoadCertificateFromFile(rootPath);
 

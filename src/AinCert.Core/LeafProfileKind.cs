@@ -1,0 +1,3 @@
+namespace AinCert.Core;
+
+public enum LeafProfileKind { CodeSigning, InternalTls, AgentIdentity }
