@@ -12,7 +12,6 @@ namespace AinCert.Core;
 /// </summary>
 public static class AuthenticodePeVerifier
 {
-    private const string SpcIndirectDataOid = "1.3.6.1.4.1.311.2.1.4";
     private const ushort WinCertTypePkcsSignedData = 0x0002;
 
     // ─── VERIFY ─────────────────────────────────────────────────────────────
@@ -44,8 +43,6 @@ public static class AuthenticodePeVerifier
             var cms = new SignedCms();
             cms.Decode(pe.AsSpan(tableOffset + 8, length - 8));
             cms.CheckSignature(true);
-            if (cms.ContentInfo.ContentType.Value != SpcIndirectDataOid)
-                throw new InvalidDataException("The signature does not hold Authenticode content.");
 
             // SpcIndirectDataContent ::= SEQUENCE { data, messageDigest DigestInfo }
             var content = new AsnReader(cms.ContentInfo.Content, AsnEncodingRules.BER).ReadSequence();

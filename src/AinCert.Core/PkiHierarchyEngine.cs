@@ -13,7 +13,7 @@ namespace AinCert.Core;
 public static class PkiHierarchyEngine
 {
     // The name in the CLI's usage header.
-    public const string AuthorityName = "SYVANIX Sovereign";
+    private const string AuthorityName = "SYVANIX Sovereign";
 
     internal const string CodeSigningEku = "1.3.6.1.5.5.7.3.3";
     private const string ServerAuthEku = "1.3.6.1.5.5.7.3.1";
